@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Assets.Scripts.Inventory__Items__Pickups;
+using Assets.Scripts.Inventory__Items__Pickups.Chests;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -354,7 +355,7 @@ namespace MegabonkSteve
             y -= (size + 4f);
         }
 
-        private static GameObject NewUi(string name, params Type[] comps)
+        internal static GameObject NewUi(string name, params Type[] comps)
         {
             // The GameObject constructor takes Il2Cpp types, so the managed types are converted
             // first.
@@ -399,5 +400,11 @@ namespace MegabonkSteve
             }
             catch { }
         }
+    }
+
+    [HarmonyPatch(typeof(InteractableChest), nameof(InteractableChest.Interact))]
+    internal static class Patch_CountChest
+    {
+        private static void Postfix() => McAchievements.chestsOpened++;
     }
 }

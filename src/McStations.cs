@@ -244,7 +244,7 @@ internal static class McStations
         }
     }
 
-    static Mesh MakeMesh(Il2CppSystem.Collections.Generic.List<Vector3> v, Il2CppSystem.Collections.Generic.List<Vector2> uv, Il2CppSystem.Collections.Generic.List<int> tri)
+    internal static Mesh MakeMesh(Il2CppSystem.Collections.Generic.List<Vector3> v, Il2CppSystem.Collections.Generic.List<Vector2> uv, Il2CppSystem.Collections.Generic.List<int> tri)
     {
         var m = new Mesh();
         m.SetVertices(v);
