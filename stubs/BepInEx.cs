@@ -49,7 +49,7 @@ namespace BepInEx.Unity.IL2CPP
 
         public T AddComponent<T>() where T : Component
         {
-            var go = new GameObject(typeof(T).Name) { hideFlags = HideFlags.HideAndDontSave };
+            var go = new GameObject(typeof(T).Name);
             UnityEngine.Object.DontDestroyOnLoad(go);
             return go.AddComponent<T>();
         }

@@ -17,7 +17,7 @@ using Object = UnityEngine.Object;
 public class ModTests
 {
     private static readonly string GameDir = Path.Combine(Path.GetTempPath(), "mod-tests-" + System.Environment.ProcessId);
-    private static readonly string AchievementsFile = Path.Combine(GameDir, "BepInEx", "config", "MegabonkSteve_achievements.txt");
+    private static readonly string AchievementsFile = Path.Combine(GameDir, "BepInEx", "config", nameof(MegabonkSteve) + "_achievements.txt");
 
     static ModTests() => Host.Boot(GameDir, typeof(Plugin).Assembly);
 
