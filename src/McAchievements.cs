@@ -65,7 +65,7 @@ namespace MegabonkSteve
         {
             // The whole set is rewritten on every new award. Write errors are swallowed, so the
             // achievement then lives only in memory.
-            try { File.WriteAllLines(FilePath, new List<string>(done).ToArray()); } catch { }
+            try { File.WriteAllLines(FilePath, done); } catch { }
         }
 
         public static readonly List<string> thisRun = new List<string>();
@@ -348,7 +348,7 @@ namespace MegabonkSteve
             t.horizontalOverflow = HorizontalWrapMode.Overflow;
             t.verticalOverflow = VerticalWrapMode.Overflow;
             Shadow sh = go.GetComponent<Shadow>();
-            sh.effectColor = new Color(0f, 0f, 0f, 1f);
+            sh.effectColor = Color.black;
             sh.effectDistance = new Vector2(1f, -1f);
             // The next line moves down by font size + 4: 13 after the 9-pt title and 11 after each
             // 7-pt line.
