@@ -194,7 +194,6 @@ internal static class McStations
         var top = McAssets.Tex("block/enchanting_table_top");
         var side = McAssets.Tex("block/enchanting_table_side");
         var vil = VillagerTexture();
-        int done = 0;
         // There are at most 40 tries, so a zone can end with fewer than two of each. Samples fall
         // in a ring 30 to 80 units from the player.
         for (int i = 0; i < 40 && (tables.Count < TablesPerZone || villagers.Count < VillagersPerZone); i++)
@@ -215,12 +214,12 @@ internal static class McStations
             {
                 var go = BuildTable(f, top, side, out var book);
                 // continue keeps one spot from holding a table and a villager both.
-                if (go != null) { tables.Add(new Table { go = go, pos = f, book = book }); AddMapIcon(go, "item/enchanted_book"); done++; continue; }
+                if (go != null) { tables.Add(new Table { go = go, pos = f, book = book }); AddMapIcon(go, "item/enchanted_book"); continue; }
             }
             if (villagers.Count < VillagersPerZone && vil != null)
             {
                 var v = BuildVillager(f, vil);
-                if (v != null) { villagers.Add(v); AddMapIcon(v.go, "item/emerald"); done++; }
+                if (v != null) { villagers.Add(v); AddMapIcon(v.go, "item/emerald"); }
             }
         }
         Plugin.Logger.LogInfo("Stations placed: " + tables.Count + " enchanting tables, " + villagers.Count + " villagers");
@@ -291,7 +290,6 @@ internal static class McStations
         sideGo.AddComponent<MeshFilter>().sharedMesh = MakeMesh(v, uv, t);
         sideGo.AddComponent<MeshRenderer>().sharedMaterial = matSide;
 
-        book = null;
         // The book (entity/enchantment/enchanting_table_book): two covers, each with its pages,
         // opened into a V above the table.
         var bookTex = McAssets.Tex("entity/enchantment/enchanting_table_book");
