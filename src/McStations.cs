@@ -103,13 +103,13 @@ internal static class McStations
             if (t.go == null) continue;
             if (t.book != null)
             {
-                float z = Time.time;
+                float now = Time.time;
                 // This overwrites the book height set in BuildTable. The book bobs 0.12 either
                 // side of 2.375 above the table root.
-                t.book.localPosition = new Vector3(0f, 2.375f + Mathf.Sin(z * 2f) * 0.12f, 0f);
+                t.book.localPosition = new Vector3(0f, 2.375f + Mathf.Sin(now * 2f) * 0.12f, 0f);
                 // The tilt of 84 ± 8 degrees about X is applied in the book's own frame first. The
                 // 35 degrees a second spin about Y then turns the tilted book.
-                t.book.localRotation = Quaternion.Euler(0f, z * 35f, 0f) * Quaternion.Euler(84f + Mathf.Sin(z * 1.3f) * 8f, 0f, 0f);
+                t.book.localRotation = Quaternion.Euler(0f, now * 35f, 0f) * Quaternion.Euler(84f + Mathf.Sin(now * 1.3f) * 8f, 0f, 0f);
             }
             // Glyphs show only while the table is ready, at most one every 0.45 s, and only within
             // 90 units. The check compares squared lengths, so there is no square root.
@@ -399,7 +399,7 @@ internal static class McStations
         // 2.2 = 286 before any buys.
         int z = Mathf.Max(0, McTerrain.Zone);
         float zp = 1f + 0.6f * z;
-        var fixedOffers = new List<Offer>
+        var offers = new List<Offer>
         {
             new() { item = ItemLibrary.Totem, count = 1, raw = Mathf.RoundToInt(130 * zp) },
             new() { item = ItemLibrary.GoldenApple, count = 2, raw = Mathf.RoundToInt(70 * zp) },
@@ -425,16 +425,16 @@ internal static class McStations
             for (int k = 3; k < ItemLibrary.Books.Length; k += 3) if (ItemLibrary.Books[k] != null) pool.Add(new Offer { item = ItemLibrary.Books[k], count = 1, raw = 60 });
         // The list holds two fixed offers plus up to two random ones. Entries with no item are
         // dropped without using a slot, and an empty pool stops early.
-        while (fixedOffers.Count < 4 && pool.Count > 0)
+        while (offers.Count < 4 && pool.Count > 0)
         {
             int idx = Random.Range(0, pool.Count);
             var o = pool[idx]; pool.RemoveAt(idx);
             if (o.item == null) continue;
             // The zone factor is applied here, once. The Buys factor is added later by price.
             o.raw = Mathf.Max(1, Mathf.RoundToInt(o.raw * zp));
-            fixedOffers.Add(o);
+            offers.Add(o);
         }
-        return fixedOffers;
+        return offers;
     }
 
     #endregion
