@@ -26,7 +26,7 @@ namespace MegabonkSteve
                 Plugin.Logger.LogInfo("Boss chest: no chest in the map to copy");
                 return;
             }
-            Vector3 pos = around;
+            Vector3 pos;
             // Uses the player's ground layers, or all layers (-1) if there is no movement
             // component.
             int mask = p.playerMovement != null ? p.playerMovement.whatIsGround.value : -1;
